@@ -1,0 +1,38 @@
+using System;
+using Microsoft.Extensions.Configuration;
+using Microsoft.OpenApi.Models;
+using Swashbuckle.AspNetCore.SwaggerGen;
+using Volo.Abp.MultiTenancy;
+
+namespace Melteria.Shared.MutliTenantcy
+{
+    public class TenantAuthorityDocumentFilter : IDocumentFilter
+    {
+        private readonly IConfiguration Configuration;
+        private readonly ICurrentTenant CurrentTenant;
+        public TenantAuthorityDocumentFilter(IConfiguration configuration, ICurrentTenant currentTenant)
+        {
+            Configuration = configuration;
+            CurrentTenant = currentTenant;
+        }
+        public void Apply(OpenApiDocument swaggerDoc, DocumentFilterContext context)
+        {
+            var currentTenant = CurrentTenant.Name;
+            var authority = Configuration["AuthServer:Authority"].TrimEnd('/');
+            var issuerUrl = authority;
+            if (!string.IsNullOrEmpty(CurrentTenant.Name))
+            {
+                var split = authority.Split("//");
+                issuerUrl = $"{split[0]}//{currentTenant}.{split[1]}";
+            }
+            var authSchemes = swaggerDoc.Components.SecuritySchemes["oauth2"];
+            if(authSchemes != null && authSchemes is OpenApiSecurityScheme)
+            {
+                var authScheme = (OpenApiSecurityScheme)authSchemes;
+                authScheme.Flows.AuthorizationCode.AuthorizationUrl = new Uri(issuerUrl + "/connect/authorize");
+                authScheme.Flows.AuthorizationCode.TokenUrl = new Uri(issuerUrl + "/connect/token");
+            }
+          
+        }
+    }
+}
