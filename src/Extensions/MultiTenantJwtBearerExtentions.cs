@@ -9,7 +9,6 @@ using Owl.TokenWildcardIssuerValidator;
 using System;
 using System.Collections.Generic;
 using Volo.Abp;
-using Volo.Abp.Http.Client.ClientProxying;
 
 namespace Melteria.Shared.Extensions;
 

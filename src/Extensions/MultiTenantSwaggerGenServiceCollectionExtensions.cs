@@ -3,7 +3,6 @@ using Microsoft.OpenApi.Models;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
-using Volo.Abp.VirtualFileSystem;
 using Volo.Abp;
 using Volo.Abp.Modularity;
 using Volo.Abp.Swashbuckle;

@@ -1,5 +1,3 @@
-using Melteria.Core.Enums;
-using Melteria.Core.Helpers;
 using Melteria.Shared.MutliTenantcy;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;

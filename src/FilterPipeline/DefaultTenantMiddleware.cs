@@ -1,8 +1,5 @@
-using Melteria.Core.Enums;
-using Melteria.Core.Helpers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Volo.Abp.AspNetCore.Mvc.MultiTenancy;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.MultiTenancy;
 using Microsoft.AspNetCore.Http.Features;

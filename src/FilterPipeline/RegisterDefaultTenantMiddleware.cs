@@ -1,4 +1,3 @@
-using Melteria.Core.Enums;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
