@@ -24,7 +24,8 @@ public static class MultiTenantJwtBearerExtentions
         {
             configureOptions(options);
             // Clears the token validators and adds back only the one registered in DI, so token
-            // checks go through that single handler.
+            // checks go through that single handler; .NET 8 and later ask them only when told to.
+            options.UseSecurityTokenValidators = true;
             options.SecurityTokenValidators.Clear();
             var defaultTokenHandler = services.GetRequiredService<ISecurityTokenValidator>();
             options.SecurityTokenValidators.Add(defaultTokenHandler);
