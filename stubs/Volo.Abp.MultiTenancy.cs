@@ -73,8 +73,6 @@ namespace Volo.Abp.MultiTenancy
 
     public interface ITenantResolveContributor
     {
-        string Name { get; }
-
         Task ResolveAsync(ITenantResolveContext context);
     }
 
