@@ -34,11 +34,12 @@ public class sharedHostModule : AbpModule
 {
     public override void PreConfigureServices(ServiceConfigurationContext context)
     {
+        var configuration = context.Services.GetConfiguration();
         PreConfigure<AbpHttpClientBuilderOptions>(options =>
         {
             options.ProxyClientActions.Add((remoteServiceName, clientBuilder, client) =>
             {
-                client.DefaultRequestHeaders.Add("MelteriaInternalHeader", "True");
+                client.DefaultRequestHeaders.Add("MelteriaInternalHeader", configuration["MelteriaInternalHeader"]);
             });
         });
     }

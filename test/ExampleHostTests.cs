@@ -30,13 +30,15 @@ public class ExampleHostTests : IClassFixture<WebApplicationFactory<ExampleHostM
 
     private string AcmeToken() => Token(new Claim("tenantid", "6d1e8a52-7b0f-4d4c-b1e3-2c9f5a8e3b02"), new Claim("TenantName", "acme"));
 
-    private async Task<HttpResponseMessage> GetTenantAsync(string host, string token, string header = null)
+    private string InternalHeaderValue => _factory.Services.GetRequiredService<IConfiguration>()["MelteriaInternalHeader"];
+
+    private async Task<HttpResponseMessage> GetTenantAsync(string host, string token, string header = null, string headerValue = "True")
     {
         var request = new HttpRequestMessage(HttpMethod.Get, $"http://{host}/api/tenant");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         if (header != null)
         {
-            request.Headers.Add(header, "True");
+            request.Headers.Add(header, headerValue);
         }
 
         return await _factory.CreateClient().SendAsync(request);
@@ -49,13 +51,17 @@ public class ExampleHostTests : IClassFixture<WebApplicationFactory<ExampleHostM
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("\"name\":\"acme\"", await response.Content.ReadAsStringAsync());
+        // Host names are case-insensitive, so the tenant's name in the token may differ in case.
+        var capitalizedToken = Token(new Claim("tenantid", "6d1e8a52-7b0f-4d4c-b1e3-2c9f5a8e3b02"), new Claim("TenantName", "Acme"));
+        Assert.Equal(HttpStatusCode.OK, (await GetTenantAsync("acme.localhost", capitalizedToken)).StatusCode);
     }
 
     [Fact]
     public async Task Tenant_token_on_another_tenants_domain_is_refused_unless_internal()
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await GetTenantAsync("globex.localhost", AcmeToken())).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await GetTenantAsync("globex.localhost", AcmeToken(), "MelteriaInternalHeader")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await GetTenantAsync("globex.localhost", AcmeToken(), "MelteriaInternalHeader")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await GetTenantAsync("globex.localhost", AcmeToken(), "MelteriaInternalHeader", InternalHeaderValue)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await GetTenantAsync("globex.localhost", AcmeToken(), "X-WOPI-TimeStamp")).StatusCode);
     }
 
@@ -83,6 +89,6 @@ public class ExampleHostTests : IClassFixture<WebApplicationFactory<ExampleHostM
     {
         var client = _factory.Services.GetRequiredService<IHttpClientFactory>().CreateClient("Remote");
 
-        Assert.Equal("True", client.DefaultRequestHeaders.GetValues("MelteriaInternalHeader").Single());
+        Assert.Equal(InternalHeaderValue, client.DefaultRequestHeaders.GetValues("MelteriaInternalHeader").Single());
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using Volo.Abp.DependencyInjection;
@@ -54,7 +55,8 @@ namespace Melteria.Shared.MutliTenantcy
                 return principal;
             }
 
-            if (HttpContextAccessor.HttpContext.Request.Headers.ContainsKey("MelteriaInternalHeader"))
+            var internalHeaderValue = HttpContextAccessor.HttpContext.RequestServices.GetRequiredService<IConfiguration>()["MelteriaInternalHeader"];
+            if (!internalHeaderValue.IsNullOrEmpty() && HttpContextAccessor.HttpContext.Request.Headers["MelteriaInternalHeader"] == internalHeaderValue)
             {
                 return principal;
             }
@@ -68,7 +70,7 @@ namespace Melteria.Shared.MutliTenantcy
             var currentTenantName = GetCurrentTenantFromDomain();
 
             //Validate tenantname in request domain
-            if ( tenantName != currentTenantName )
+            if ( !string.Equals(tenantName, currentTenantName, StringComparison.OrdinalIgnoreCase) )
             {
                     throw new SecurityTokenException("Invalid Tenant");
             }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using Volo.Abp.DependencyInjection;
@@ -52,7 +53,9 @@ namespace Melteria.Shared.MutliTenantcy
                 return result;
             }
 
-            if (HttpContextAccessor.HttpContext.Request.Headers.ContainsKey("MelteriaInternalHeader")) //Ignore if Melteria Internal
+            // Internal calls carry the value of the "MelteriaInternalHeader" setting that every service shares
+            var internalHeaderValue = HttpContextAccessor.HttpContext.RequestServices.GetRequiredService<IConfiguration>()["MelteriaInternalHeader"];
+            if (!internalHeaderValue.IsNullOrEmpty() && HttpContextAccessor.HttpContext.Request.Headers["MelteriaInternalHeader"] == internalHeaderValue) //Ignore if Melteria Internal
             {
                 return result;
             }
@@ -68,7 +71,7 @@ namespace Melteria.Shared.MutliTenantcy
                 tenantName = result.Identity.FindTenantName();
             }
  
-            if(tenantName != GetCurrentTenantFromDomain() ){
+            if(!string.Equals(tenantName, GetCurrentTenantFromDomain(), StringComparison.OrdinalIgnoreCase) ){
                 throw new SecurityTokenException("Invalid Tenant");
             }
 
