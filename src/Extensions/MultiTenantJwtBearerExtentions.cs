@@ -41,11 +41,11 @@ public static class MultiTenantJwtBearerExtentions
             var authority = configuration["AuthServer:Authority"].Split("//");
             options.TokenValidationParameters.IssuerValidator = TokenWildcardIssuerValidator.IssuerValidator;
             // Accepts tokens from each tenant subdomain via the "{0}." wildcard, e.g.
-            // "https:{0}.auth.example.com/", and from the bare authority; both end in '/' so they
+            // "https://{0}.auth.example.com/", and from the bare authority; both end in '/' so they
             // match issuers that have the trailing slash.
             options.TokenValidationParameters.ValidIssuers = new List<string>
             {
-                authority[0]+ "{0}."+authority[1].EnsureEndsWith('/'),
+                authority[0]+ "//{0}."+authority[1].EnsureEndsWith('/'),
                 configuration["AuthServer:Authority"].EnsureEndsWith('/')
             };
         });

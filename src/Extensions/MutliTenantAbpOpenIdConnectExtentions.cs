@@ -116,7 +116,7 @@ public static class MutliTenantAbpOpenIdConnectExtentions
             options.TokenValidationParameters.IssuerValidator = TokenWildcardIssuerValidator.IssuerValidator;
             options.TokenValidationParameters.ValidIssuers = new List<string>
             {
-                authority[0]+ "{0}."+authority[1].EnsureEndsWith('/'),
+                authority[0]+ "//{0}."+authority[1].EnsureEndsWith('/'),
                 configuration["AuthServer:Authority"].EnsureEndsWith('/')
             };
         });
