@@ -31,7 +31,7 @@ namespace Melteria.Shared.FilterPipeline
 
             // With no tenant resolved, the one named "default" is used; if the store has none,
             // Change receives nulls and the request stays host-side.
-            if (!CurrentTenant.IsAvailable)
+            if (!CurrentTenant.IsAvailable && CurrentTenant.Name is null)
             {
                 var defaultTenant = await tenantResolver.FindAsync("default").ConfigureAwait(false);
                 CurrentTenant.Change(defaultTenant?.Id, defaultTenant?.Name);
@@ -47,7 +47,7 @@ namespace Melteria.Shared.FilterPipeline
             }
 
             // A tenant known only by name gets its id here; an unknown name leaves both null.
-            if (CurrentTenant.IsAvailable && CurrentTenant.Id is null)
+            if (CurrentTenant.Name is not null && CurrentTenant.Id is null)
             {
                 var tenant = await tenantResolver.FindAsync(CurrentTenant.Name).ConfigureAwait(false);
                 CurrentTenant.Change(tenant?.Id, tenant?.Name);
