@@ -28,7 +28,9 @@ namespace Melteria.Shared.MutliTenantcy
             var authSchemes = swaggerDoc.Components.SecuritySchemes["oauth2"];
             if(authSchemes != null && authSchemes is OpenApiSecurityScheme)
             {
-                var authScheme = (OpenApiSecurityScheme)authSchemes;
+                // A copy for this document: the scheme in the options is shared by all requests
+                var authScheme = new OpenApiSecurityScheme((OpenApiSecurityScheme)authSchemes);
+                swaggerDoc.Components.SecuritySchemes["oauth2"] = authScheme;
                 authScheme.Flows.AuthorizationCode.AuthorizationUrl = new Uri(issuerUrl + "/connect/authorize");
                 authScheme.Flows.AuthorizationCode.TokenUrl = new Uri(issuerUrl + "/connect/token");
             }
