@@ -31,27 +31,27 @@ public static class MutliTenantAbpOpenIdConnectExtentions
 
             // The earlier sign-out handler is captured and called at the end of the new one, so
             // behavior set by configureOptions still runs.
-            var oldHandlr = options.Events.OnRedirectToIdentityProviderForSignOut;
-            options.Events.OnRedirectToIdentityProviderForSignOut = pcontext =>
+            var oldHandler = options.Events.OnRedirectToIdentityProviderForSignOut;
+            options.Events.OnRedirectToIdentityProviderForSignOut = redirectContext =>
             {
-                var tenant = pcontext.HttpContext.RequestServices.GetRequiredService<ICurrentTenant>();
+                var tenant = redirectContext.HttpContext.RequestServices.GetRequiredService<ICurrentTenant>();
                 if (tenant.IsAvailable)
                 {
-                    var TenantKey = pcontext.HttpContext.RequestServices.GetRequiredService<IOptions<AbpAspNetCoreMultiTenancyOptions>>().Value.TenantKey;
+                    var TenantKey = redirectContext.HttpContext.RequestServices.GetRequiredService<IOptions<AbpAspNetCoreMultiTenancyOptions>>().Value.TenantKey;
                     // Only a tenant with both a non-empty id and a name is rewritten; otherwise
                     // the redirect goes to the configured issuer unchanged.
                     if (tenant.IsAvailable && tenant.Id != Guid.Empty && tenant.Name != null)
                     {
-                        string[] issuers = pcontext.ProtocolMessage.IssuerAddress.Split("//");
-                        pcontext.ProtocolMessage.IssuerAddress = issuers[0] + "//" + tenant.Name + "." + issuers[1];
+                        string[] issuerParts = redirectContext.ProtocolMessage.IssuerAddress.Split("//");
+                        redirectContext.ProtocolMessage.IssuerAddress = issuerParts[0] + "//" + tenant.Name + "." + issuerParts[1];
                         // The tenant id is also sent under ABP's tenant key so the identity server
                         // can resolve the tenant from the request.
-                        pcontext.ProtocolMessage.SetParameter(TenantKey, tenant.Id.ToString());
+                        redirectContext.ProtocolMessage.SetParameter(TenantKey, tenant.Id.ToString());
                     }
                 }
 
-                TrySetBranchId(pcontext);
-                return oldHandlr(pcontext);
+                TrySetBranchId(redirectContext);
+                return oldHandler(redirectContext);
             };
             // Sign-in redirects use the same handler, so login and logout both go to the tenant's
             // subdomain.
@@ -79,27 +79,27 @@ public static class MutliTenantAbpOpenIdConnectExtentions
         {
             configureOptions(options);
 
-            var oldHandlr = options.Events.OnRedirectToIdentityProviderForSignOut;
-            options.Events.OnRedirectToIdentityProviderForSignOut = pcontext =>
+            var oldHandler = options.Events.OnRedirectToIdentityProviderForSignOut;
+            options.Events.OnRedirectToIdentityProviderForSignOut = redirectContext =>
             {
-                var tenant = pcontext.HttpContext.RequestServices.GetRequiredService<ICurrentTenant>();
+                var tenant = redirectContext.HttpContext.RequestServices.GetRequiredService<ICurrentTenant>();
                 if (tenant.IsAvailable)
                 {
-                    var TenantKey = pcontext.HttpContext.RequestServices.GetRequiredService<IOptions<AbpAspNetCoreMultiTenancyOptions>>().Value.TenantKey;
+                    var TenantKey = redirectContext.HttpContext.RequestServices.GetRequiredService<IOptions<AbpAspNetCoreMultiTenancyOptions>>().Value.TenantKey;
                     if (tenant.IsAvailable)
                     {
                         if (tenant.IsAvailable && tenant.Id != Guid.Empty && tenant.Name != null)
                         {
-                            string[] issuers = pcontext.ProtocolMessage.IssuerAddress.Split("//");
+                            string[] issuerParts = redirectContext.ProtocolMessage.IssuerAddress.Split("//");
 
-                            pcontext.ProtocolMessage.IssuerAddress = issuers[0] + "//" + tenant.Name + "." + issuers[1];
+                            redirectContext.ProtocolMessage.IssuerAddress = issuerParts[0] + "//" + tenant.Name + "." + issuerParts[1];
 
-                            pcontext.ProtocolMessage.SetParameter(TenantKey, tenant.Id.ToString());
+                            redirectContext.ProtocolMessage.SetParameter(TenantKey, tenant.Id.ToString());
                         }
                     }
                 }
-                TrySetBranchId(pcontext);
-                return oldHandlr(pcontext);
+                TrySetBranchId(redirectContext);
+                return oldHandler(redirectContext);
             };
             options.Events.OnRedirectToIdentityProvider = options.Events.OnRedirectToIdentityProviderForSignOut;
             var authorizationCodeReceived = options.Events.OnAuthorizationCodeReceived ?? (_ => Task.CompletedTask);

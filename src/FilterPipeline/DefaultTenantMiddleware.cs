@@ -27,13 +27,13 @@ namespace Melteria.Shared.FilterPipeline
 
         public async Task InvokeAsync(HttpContext context, RequestDelegate next)
         {
-            var tenantResolver = LazyServiceProvider.LazyGetRequiredService<ITenantStore>();
+            var tenantStore = LazyServiceProvider.LazyGetRequiredService<ITenantStore>();
 
             // With no tenant resolved, the one named "default" is used; if the store has none,
             // Change receives nulls and the request stays host-side.
             if (!CurrentTenant.IsAvailable && CurrentTenant.Name is null)
             {
-                var defaultTenant = await tenantResolver.FindAsync("default").ConfigureAwait(false);
+                var defaultTenant = await tenantStore.FindAsync("default").ConfigureAwait(false);
                 CurrentTenant.Change(defaultTenant?.Id, defaultTenant?.Name);
             }
 			
@@ -41,7 +41,7 @@ namespace Melteria.Shared.FilterPipeline
             // name.
             if (CurrentTenant.IsAvailable && CurrentTenant.Name is null && CurrentTenant.Id is not null)
             {
-                var tenant = await tenantResolver.FindAsync(CurrentTenant.Id.Value).ConfigureAwait(false);
+                var tenant = await tenantStore.FindAsync(CurrentTenant.Id.Value).ConfigureAwait(false);
 
                 CurrentTenant.Change(tenant?.Id, tenant?.Name);
             }
@@ -49,7 +49,7 @@ namespace Melteria.Shared.FilterPipeline
             // A tenant known only by name gets its id here; an unknown name leaves both null.
             if (CurrentTenant.Name is not null && CurrentTenant.Id is null)
             {
-                var tenant = await tenantResolver.FindAsync(CurrentTenant.Name).ConfigureAwait(false);
+                var tenant = await tenantStore.FindAsync(CurrentTenant.Name).ConfigureAwait(false);
                 CurrentTenant.Change(tenant?.Id, tenant?.Name);
             }
 			

@@ -80,11 +80,11 @@ namespace Melteria.Shared.MutliTenantcy
 
         private string GetCurrentTenantFromDomain()
         {
-            var corsOrigins = HttpContextAccessor.HttpContext?.Request.Host.Value;
+            var host = HttpContextAccessor.HttpContext?.Request.Host.Value;
 
-            var removeProtocol = corsOrigins?.RemovePreFix(ProtocolPrefixes);
+            var hostName = host?.RemovePreFix(ProtocolPrefixes);
 
-            var matchResult = FormattedStringValueExtracter.Extract(removeProtocol, DomainFormat, ignoreCase: true);
+            var matchResult = FormattedStringValueExtracter.Extract(hostName, DomainFormat, ignoreCase: true);
 
             if (!matchResult.IsMatch)
             {

@@ -25,11 +25,11 @@ namespace Melteria.Shared.MutliTenantcy
                 var split = authority.Split("//");
                 issuerUrl = $"{split[0]}//{currentTenant}.{split[1]}";
             }
-            var authSchemes = swaggerDoc.Components.SecuritySchemes["oauth2"];
-            if(authSchemes != null && authSchemes is OpenApiSecurityScheme)
+            var sharedScheme = swaggerDoc.Components.SecuritySchemes["oauth2"];
+            if(sharedScheme != null && sharedScheme is OpenApiSecurityScheme)
             {
                 // A copy for this document: the scheme in the options is shared by all requests
-                var authScheme = new OpenApiSecurityScheme((OpenApiSecurityScheme)authSchemes);
+                var authScheme = new OpenApiSecurityScheme((OpenApiSecurityScheme)sharedScheme);
                 swaggerDoc.Components.SecuritySchemes["oauth2"] = authScheme;
                 authScheme.Flows.AuthorizationCode.AuthorizationUrl = new Uri(issuerUrl + "/connect/authorize");
                 authScheme.Flows.AuthorizationCode.TokenUrl = new Uri(issuerUrl + "/connect/token");
