@@ -45,7 +45,6 @@ public class sharedHostModule : AbpModule
     }
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
-        var hostingEnvironment = context.Services.GetHostingEnvironment();
         var configuration = context.Services.GetConfiguration();
         // Replace Abp JwtTokenValidator (check domain format)
         context.Services.AddSingleton<ISecurityTokenValidator>(sp =>
@@ -94,7 +93,6 @@ public class sharedHostModule : AbpModule
     public override void OnApplicationInitialization(ApplicationInitializationContext context)
     {
         var app = context.GetApplicationBuilder();
-        var env = context.GetEnvironment();
         var logger = context.ServiceProvider.GetRequiredService<ILogger<ApplicationInitializationContext>>();
 
         var assemblies = AppDomain.CurrentDomain.GetAssemblies()

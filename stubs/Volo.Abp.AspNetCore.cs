@@ -1,7 +1,6 @@
 // Stand-in for the package Volo.Abp.AspNetCore, which no registry here serves: the module, the
-// hand-over of the host's application builder to ABP, and the host accessors that Melteria.Shared calls.
+// hand-over of the host's application builder to ABP, and the accessor for it that Melteria.Shared calls.
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
 using Volo.Abp.DependencyInjection;
@@ -26,22 +25,6 @@ namespace Volo.Abp
         public static IApplicationBuilder GetApplicationBuilder(this ApplicationInitializationContext context)
         {
             return context.ServiceProvider.GetRequiredService<IObjectAccessor<IApplicationBuilder>>().Value;
-        }
-
-        public static IWebHostEnvironment GetEnvironment(this ApplicationInitializationContext context)
-        {
-            return context.ServiceProvider.GetRequiredService<IWebHostEnvironment>();
-        }
-    }
-}
-
-namespace Microsoft.Extensions.DependencyInjection
-{
-    public static class ServiceCollectionHostingEnvironmentExtensions
-    {
-        public static IWebHostEnvironment GetHostingEnvironment(this IServiceCollection services)
-        {
-            return services.GetSingletonInstance<IWebHostEnvironment>();
         }
     }
 }

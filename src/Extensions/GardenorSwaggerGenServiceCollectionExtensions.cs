@@ -28,7 +28,7 @@ namespace Melteria.Shared.Extensions
                     // Define the OAuth2.0 scheme that's in use (i.e. Authorization Code Flow)
                     options.AddSecurityDefinition("oauth2", new OpenApiSecurityScheme
                     {
-                        Type = Microsoft.OpenApi.Models.SecuritySchemeType.OAuth2,
+                        Type = SecuritySchemeType.OAuth2,
                         Flows = new OpenApiOAuthFlows
                         {
                             AuthorizationCode = new OpenApiOAuthFlow

@@ -86,16 +86,13 @@ public static class MutliTenantAbpOpenIdConnectExtentions
                 if (tenant.IsAvailable)
                 {
                     var TenantKey = redirectContext.HttpContext.RequestServices.GetRequiredService<IOptions<AbpAspNetCoreMultiTenancyOptions>>().Value.TenantKey;
-                    if (tenant.IsAvailable)
+                    if (tenant.IsAvailable && tenant.Id != Guid.Empty && tenant.Name != null)
                     {
-                        if (tenant.IsAvailable && tenant.Id != Guid.Empty && tenant.Name != null)
-                        {
-                            string[] issuerParts = redirectContext.ProtocolMessage.IssuerAddress.Split("//");
+                        string[] issuerParts = redirectContext.ProtocolMessage.IssuerAddress.Split("//");
 
-                            redirectContext.ProtocolMessage.IssuerAddress = issuerParts[0] + "//" + tenant.Name + "." + issuerParts[1];
+                        redirectContext.ProtocolMessage.IssuerAddress = issuerParts[0] + "//" + tenant.Name + "." + issuerParts[1];
 
-                            redirectContext.ProtocolMessage.SetParameter(TenantKey, tenant.Id.ToString());
-                        }
+                        redirectContext.ProtocolMessage.SetParameter(TenantKey, tenant.Id.ToString());
                     }
                 }
                 TrySetBranchId(redirectContext);

@@ -17,19 +17,18 @@ namespace Melteria.Shared.MutliTenantcy
         }
         public void Apply(OpenApiDocument swaggerDoc, DocumentFilterContext context)
         {
-            var currentTenant = CurrentTenant.Name;
             var authority = Configuration["AuthServer:Authority"].TrimEnd('/');
             var issuerUrl = authority;
             if (!string.IsNullOrEmpty(CurrentTenant.Name))
             {
                 var split = authority.Split("//");
-                issuerUrl = $"{split[0]}//{currentTenant}.{split[1]}";
+                issuerUrl = $"{split[0]}//{CurrentTenant.Name}.{split[1]}";
             }
             var sharedScheme = swaggerDoc.Components.SecuritySchemes["oauth2"];
-            if(sharedScheme != null && sharedScheme is OpenApiSecurityScheme)
+            if(sharedScheme != null)
             {
                 // A copy for this document: the scheme in the options is shared by all requests
-                var authScheme = new OpenApiSecurityScheme((OpenApiSecurityScheme)sharedScheme);
+                var authScheme = new OpenApiSecurityScheme(sharedScheme);
                 swaggerDoc.Components.SecuritySchemes["oauth2"] = authScheme;
                 authScheme.Flows.AuthorizationCode.AuthorizationUrl = new Uri(issuerUrl + "/connect/authorize");
                 authScheme.Flows.AuthorizationCode.TokenUrl = new Uri(issuerUrl + "/connect/token");
