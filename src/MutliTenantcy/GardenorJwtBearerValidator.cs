@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using Volo.Abp.DependencyInjection;
@@ -55,8 +54,7 @@ namespace Melteria.Shared.MutliTenantcy
                 return principal;
             }
 
-            var internalHeaderValue = HttpContextAccessor.HttpContext.RequestServices.GetRequiredService<IConfiguration>()["MelteriaInternalHeader"];
-            if (!internalHeaderValue.IsNullOrEmpty() && HttpContextAccessor.HttpContext.Request.Headers["MelteriaInternalHeader"] == internalHeaderValue)
+            if (MelteriaJwtBearerValidator.IsInternalCall(HttpContextAccessor.HttpContext))
             {
                 return principal;
             }

@@ -53,9 +53,7 @@ namespace Melteria.Shared.MutliTenantcy
                 return result;
             }
 
-            // Internal calls carry the value of the "MelteriaInternalHeader" setting that every service shares
-            var internalHeaderValue = HttpContextAccessor.HttpContext.RequestServices.GetRequiredService<IConfiguration>()["MelteriaInternalHeader"];
-            if (!internalHeaderValue.IsNullOrEmpty() && HttpContextAccessor.HttpContext.Request.Headers["MelteriaInternalHeader"] == internalHeaderValue) //Ignore if Melteria Internal
+            if (IsInternalCall(HttpContextAccessor.HttpContext)) //Ignore if Melteria Internal
             {
                 return result;
             }
@@ -76,6 +74,13 @@ namespace Melteria.Shared.MutliTenantcy
             }
 
             return _defaultHandler.ValidateToken(securityToken, validationParameters, out validatedToken);
+        }
+
+        // Internal calls carry the value of the "MelteriaInternalHeader" setting that every service shares
+        internal static bool IsInternalCall(HttpContext httpContext)
+        {
+            var internalHeaderValue = httpContext.RequestServices.GetRequiredService<IConfiguration>()["MelteriaInternalHeader"];
+            return !internalHeaderValue.IsNullOrEmpty() && httpContext.Request.Headers["MelteriaInternalHeader"] == internalHeaderValue;
         }
 
         private string GetCurrentTenantFromDomain()
